@@ -363,9 +363,9 @@ namespace ComboAxe
             ref Attack previousAttack, ref float timeSinceLastAttack)
         {
             var m = wantStart;
-            // Only moves up to Spin in enum order set a chain level; later moves keep the game's
+            // Only moves up to L3 in enum order set a chain level; later moves keep the game's
             // chain.
-            if (m == Move.None || m > Move.Spin || __instance == null) return;
+            if (m == Move.None || m > Move.L3 || __instance == null) return;
             if (Refs.ChainLevel == null) return;
             if (__instance.m_attackAnimation != Families.AttackName(Family.Dual)) return;
 

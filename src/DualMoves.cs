@@ -1,6 +1,6 @@
 /*
  * Holds a fixed table of nine move rows, read by (int)m - 1, and turns frame counts into seconds
- * by dividing by 60. Every public accessor goes through R, which rejects moves outside S1..C4.
+ * by dividing by 60. Every public accessor goes through R, which rejects moves outside L1..H3.
  * Event accessors go through E, which also checks the event index. A move links when its row has a
  * Chain frame. That one flag decides whether the move has accept and chain times, and whether its
  * clip length is the move plus a runtime exit tail or the authored ClipFrames. The timing tests at
@@ -84,7 +84,7 @@ namespace ComboAxe
         private static readonly Row[] Rows = new Row[]
         {
             new Row {
-                // Row order follows Move from S1 on, since R reads Rows[(int)m - 1]. Each row's
+                // Row order follows Move from L1 on, since R reads Rows[(int)m - 1]. Each row's
                 // event weights sum to 1. Linking rows keep ClipFrames equal to Frames because
                 // their clip length comes from ClipFrames(m, exitFrames) instead.
                 Frames = 38, ClipFrames = 38, Chain = 32, Accept = 26, Commit = 6,
@@ -128,9 +128,9 @@ namespace ComboAxe
 
         private static Row R(Move m)
         {
-            // Rejects None and anything past C4 before indexing, so a bad move throws here instead
+            // Rejects None and anything past H3 before indexing, so a bad move throws here instead
             // of reading a neighbouring row.
-            if ((int)m < (int)Move.S1 || (int)m > (int)Move.C4)
+            if ((int)m < (int)Move.L1 || (int)m > (int)Move.H3)
                 throw new ArgumentOutOfRangeException("m", m, null);
             return Rows[(int)m - 1];
         }

@@ -34,8 +34,8 @@ namespace ComboAxe
 
         internal static int ExitFrames(Move m)
         {
-            // Gives 0 for None or any move outside S1..C4 instead of throwing.
-            return (int)m < (int)Move.S1 || (int)m > (int)Move.C4 ? 0 : exits[(int)m - 1];
+            // Gives 0 for None or any move outside L1..H3 instead of throwing.
+            return (int)m < (int)Move.L1 || (int)m > (int)Move.H3 ? 0 : exits[(int)m - 1];
         }
 
         internal static string Describe()

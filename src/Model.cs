@@ -14,12 +14,6 @@ namespace ComboAxe
         H1, H2, H3    // heavy chain - Special
     }
 
-    public enum Press
-    {
-        Primary,
-        Special
-    }
-
     public static class ComboGraph
     {
         // Which clip to take next, given the current move, what the player pressed

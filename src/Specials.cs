@@ -21,7 +21,7 @@ internal static class Specials
     /// Carries the shared attack's pre-swap values from the prefix to the finalizer through
     /// Harmony's __state.
     /// </summary>
-    private sealed class SpecialState
+    internal sealed class SpecialState
     {
         public Attack Shared;
         public bool Renamed;
