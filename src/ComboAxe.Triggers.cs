@@ -17,6 +17,8 @@ namespace ComboAxe
             // A name already swallowed is passed through unchanged so the prefix never works on
             // its own replacement.
             if (name == null || name.StartsWith(Ignored, StringComparison.Ordinal)) { return; }
+            // The local player's tail cut reaches every other machine: there it cuts the remote copy's tail.
+            if (name == DualExit.CutTrigger) { if (!IsLocal(__instance)) { DualTail.CutRemote(__instance); } return; }
             if (!Families.ParseTrigger(name, out Family family, out Move move))
             {
                 // Not a combo trigger: a remote character may need its default clips back.
@@ -24,12 +26,14 @@ namespace ComboAxe
                 return;
             }
             ComboState state = ComboState.Of(__instance);
+            Animator animator = Refs.AnimatorOf != null ? Refs.AnimatorOf(__instance) : null;
             // The move counts as still playing only within 0.05 s of its last activity.
             bool duringAttack = state.Running && state.Current == move
                 && Time.time < state.LastActive + 0.05f; // the animation still runs
             // Only the same trigger name is swallowed: either while its move runs, or within 0.12
-            // s of the last one, e.g. at 5.00 and 5.10.
-            if (name == state.LastTrigger && (duringAttack || Time.time - state.LastTriggerAt < 0.12f))
+            // s of the last one, e.g. at 5.00 and 5.10. A fresh dual move over its own exit tail is no repeat.
+            if (name == state.LastTrigger && (duringAttack || Time.time - state.LastTriggerAt < 0.12f)
+                && !(family == Family.Dual && DualTail.FreshOverOwnTail(animator, move)))
             {
                 Plugin.Log.LogDebug("Duplicate trigger '" + name + "' swallowed (would have restarted the move).");
                 name = Ignored;
@@ -37,11 +41,12 @@ namespace ComboAxe
             }
             state.LastTrigger = name;
             state.LastTriggerAt = Time.time;
+            // A move that opens a chain starts a new combo; triggers still pending from older ones are orphans.
+            if (TriggerHygiene.StartsFresh(move)) { state.ComboId++; }
             SetKey key = new SetKey(family, OffHand.Of(__instance));
             // The off-hand variant is read per trigger, so a swapped off-hand item picks the
             // matching clip set on the next move.
             state.Begin(key, move);
-            Animator animator = Refs.AnimatorOf != null ? Refs.AnimatorOf(__instance) : null;
             if (animator != null)
             {
                 ClipSets.Apply(animator, key);
@@ -50,8 +55,10 @@ namespace ComboAxe
                 if (!IsLocal(__instance)) { state.RemoteApplied = key; }
             }
             // The animator only knows the host's triggers; the combo name is rewritten after the
-            // clip set is in place.
-            name = Families.HostTrigger(move);
+            // clip set is in place. Each host trigger sent is remembered with its combo until it is spent.
+            name = Families.HostTrigger(family, move);
+            state.Pending[name] = Time.time;
+            state.PendingCombo[name] = state.ComboId;
         }
 
         /// <summary>A remote character with a combo clip set applied that gets a plain host trigger gets its default

@@ -71,6 +71,20 @@ public class Plugin : BaseUnityPlugin
   }
   private void PatchDual()
   {
+    ImpactShake = Config.Bind("Dual", "ImpactShake", true, "Kicks the camera up when a heavy dual-axe hit lands (H1, H3).");
+    // The dual motion and clips must load before any dual patch; on failure dual axes stay vanilla.
+    if(!DualGrip.ReadMotion(out var document, out var exits, out var error) || !DualClips.CheckMoves(exits, out error) || !DualGrip.LoadMotion(document, out error)) { Log.LogError($"{PluginName} {Version}: {error} - dual axes stay vanilla."); DualEnabled = false; return; }
+    DualTail.SetExits(exits);
+    DualClips.LoadIdle();
+    Plugin.Patch("the dual input", () => harmony.Patch(AccessTools.Method(typeof(Player), "UpdateAttack"), prefix: Plugin.HM(typeof(DualCombo), nameof(DualCombo.AttackInputPrefix)), finalizer: Plugin.HM(typeof(DualCombo), nameof(DualCombo.AttackInputFinalizer))));
+    Plugin.Patch("the dual chain entry", () => harmony.Patch(AccessTools.Method(typeof(Attack), nameof(Attack.Start)), prefix: Plugin.HM(typeof(DualCombo), nameof(DualCombo.AttackStartPrefix))));
+    Plugin.Patch("the dual hit events", () => harmony.Patch(AccessTools.Method(typeof(Attack), nameof(Attack.OnAttackTrigger)), prefix: Plugin.HM(typeof(HitTracking), nameof(HitTracking.AttackTriggerPrefix)), finalizer: Plugin.HM(typeof(HitTracking), nameof(HitTracking.AttackTriggerFinalizer))));
+    Plugin.Patch("the dual root motion", () => harmony.Patch(AccessTools.Method(typeof(Character), "AddRootMotion"), prefix: Plugin.HM(typeof(DualMotion), nameof(DualMotion.AddRootMotionPrefix))));
+    Plugin.Patch("the dual footing", () => harmony.Patch(AccessTools.Method(typeof(Character), "UpdateBodyFriction"), postfix: Plugin.HM(typeof(DualMotion), nameof(DualMotion.BodyFrictionPostfix))));
+    Plugin.Patch("the dual hit stop", () => harmony.Patch(AccessTools.Method(typeof(Character), nameof(Character.FreezeFrame)), prefix: Plugin.HM(typeof(DualMotion), nameof(DualMotion.FreezeFramePrefix))));
+    Plugin.Patch("the dual landed hits", () => harmony.Patch(AccessTools.Method(typeof(Character), nameof(Character.Damage)), prefix: Plugin.HM(typeof(DualMotion), nameof(DualMotion.DamagePrefix))));
+    Plugin.Patch("the dual camera kick", () => harmony.Patch(AccessTools.Method(typeof(GameCamera), "UpdateCamera"), postfix: Plugin.HM(typeof(DualMotion), nameof(DualMotion.CameraPostfix))));
+    Plugin.Patch("the dual exit tails", () => harmony.Patch(AccessTools.Method(typeof(Character), nameof(Character.Jump)), prefix: Plugin.HM(typeof(DualTail), nameof(DualTail.JumpPrefix))));
   }
   internal static string HostTableLine()
   {
