@@ -320,13 +320,13 @@ namespace UnityEngine
             if (controller == null) return;
             if (next == null)
             {
-                foreach (var hash in triggers.ToArray())
+                // Transitions are tried in the controller's order; the first whose trigger is set fires.
+                foreach (var t in controller.Source.Triggers)
                 {
-                    var name = controller.Source.Triggers.Keys.FirstOrDefault(k => StringToHash(k) == hash);
-                    var target = name != null ? Find(controller.Source.Triggers[name].state) : null;
+                    var target = triggers.Contains(StringToHash(t.Key)) ? Find(t.Value.state) : null;
                     if (target == null) continue;
-                    triggers.Remove(hash);
-                    FadeTo(target, controller.Source.Triggers[name].fade);
+                    triggers.Remove(StringToHash(t.Key));
+                    FadeTo(target, t.Value.fade);
                     break;
                 }
             }
