@@ -8,7 +8,9 @@ namespace ComboAxe.Tests
     /// <summary>The axe families, applied by the ObjectDB.Awake and CopyOtherDB postfix on a database of fresh items.</summary>
     public class FamilyTests : HostTest
     {
-        private readonly ObjectDB main = ObjectDB.instance;
+        private readonly ObjectDB main;
+
+        public FamilyTests() => main = ObjectDB.instance;
 
         private static List<GameObject> Items() => new List<GameObject>
         {
