@@ -126,8 +126,8 @@ public class Attack
         m_weapon = weapon;
         m_animator = character.m_animator;
         m_pressedIn = m_animator != null ? m_animator.GetCurrentAnimatorStateInfo(0).fullPathHash : 0;
-        m_currentAttackCainLevel = m_attackChainLevels > 1 && previousAttack != null && previousAttack.m_attackAnimation == m_attackAnimation
-            && timeSinceLastAttack < ChainTime ? previousAttack.m_nextAttackChainLevel : 0;
+        if (m_attackChainLevels > 1 && previousAttack != null && previousAttack.m_attackAnimation == m_attackAnimation && timeSinceLastAttack < ChainTime)
+            m_currentAttackCainLevel = previousAttack.m_nextAttackChainLevel;
         m_nextAttackChainLevel = m_currentAttackCainLevel + 1 < m_attackChainLevels ? m_currentAttackCainLevel + 1 : 0;
         animEvent?.ResetChain();
         zanim.SetTrigger(m_attackChainLevels > 1 ? m_attackAnimation + m_currentAttackCainLevel : m_attackAnimation);
