@@ -7,8 +7,6 @@ namespace ComboAxe.Tests
     /// <summary>The vanilla tree chop through the stand-in physics, then its rules.</summary>
     public class ChopTests : HostTest
     {
-        private static Attack Current(Player p) => Refs.CurrentAttack(p);
-
         private GameObject Log(Vector3 position, float height)
         {
             var go = Keep(new GameObject("Log") { layer = LayerMask.NameToLayer("static_solid") });

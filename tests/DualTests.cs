@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Example;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
@@ -10,15 +9,8 @@ namespace ComboAxe.Tests
     /// <summary>The dual-axe (Berserker) set, joined because the tests set Plugin.DualEnabled before the load.</summary>
     public class DualTests : HostTest
     {
-        private static Attack Current(Player p) => Refs.CurrentAttack(p);
         private static Move MoveOf(Player p) => HitTracking.DualMoveOf(Current(p));
         private static float ClipTime(Player p, Move m) => DualCombo.ClipTime(AnimatorOf(p), "Dual" + m);
-
-        private static void RunUntil(Func<bool> done, float seconds = 3f)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.02f) Frames.Step();
-            Assert.True(done());
-        }
 
         [Fact]
         public void TheDualSetLoadsItsMotionAndSetting()
@@ -142,7 +134,8 @@ namespace ComboAxe.Tests
             var hands = (animator.GetBoneTransform(HumanBodyBones.RightHand), animator.GetBoneTransform(HumanBodyBones.LeftHand));
             foreach (var (track, a, b) in new[] { ("R", r1, r2), ("L", l1, l2) })
             {
-                var clip = Track("DualL1", track);
+                var json = Host.Motion("RigidDualMotion.json", "DualL1");
+                var clip = Array.Find(json.tracks, t => t.name == track).AsClip(json);
                 AxePoseSampling.TrySample(clip, t1, hands.Item1, hands.Item2, out _, out var s1, out _);
                 AxePoseSampling.TrySample(clip, t2, hands.Item1, hands.Item2, out _, out var s2, out _);
                 Assert.True(Quaternion.Angle(s1, s2) > 1f);
@@ -151,14 +144,6 @@ namespace ComboAxe.Tests
             p.GetComponent<DualGrip>().enabled = false;
             Assert.True(skin.enabled);
             Assert.True(right == null);
-        }
-
-        private static AxeMotionClip Track(string clip, string track)
-        {
-            using var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(AppContext.BaseDirectory, "comboaxe.bundle"));
-            using var r = new StreamReader(zip.GetEntry("Assets/OutAxe/RigidDualMotion.json").Open());
-            var json = Array.Find(JsonConvert.DeserializeObject<AxeMotionDocument>(r.ReadToEnd()).clips, c => c.name == clip);
-            return Array.Find(json.tracks, t => t.name == track).AsClip(json);
         }
     }
 }

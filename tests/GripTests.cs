@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using Example;
-using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
 
@@ -21,14 +20,6 @@ namespace ComboAxe.Tests
         {
             Assert.True(WeaponShaftGeometry.TryMeasure(item, out var model));
             return item.TransformPoint(model.butt);
-        }
-
-        /// <summary>The shipped rigid axe motion, read as the plug-in reads it.</summary>
-        private static AxeMotionClip Motion(string clip)
-        {
-            using var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(System.AppContext.BaseDirectory, "comboaxe.bundle"));
-            using var r = new StreamReader(zip.GetEntry("Assets/OutAxe/RigidAxeMotion.json").Open());
-            return System.Array.Find(JsonConvert.DeserializeObject<AxeMotionDocument>(r.ReadToEnd()).clips, c => c.name == clip);
         }
 
         /// <summary>A database holding the game's items and one more weapon whose model is turned or scaled.</summary>
@@ -53,7 +44,7 @@ namespace ComboAxe.Tests
             Assert.NotEqual(baseButt, Butt(item));
             Frames.Run(0.3f);
             var animator = AnimatorOf(p);
-            var motion = Motion("ExecL1");
+            var motion = Host.Motion("RigidAxeMotion.json", "ExecL1");
             float t = animator.GetCurrentAnimatorStateInfo(0).normalizedTime * motion.length;
             var hands = (animator.GetBoneTransform(HumanBodyBones.RightHand), animator.GetBoneTransform(HumanBodyBones.LeftHand));
             Assert.True(AxePoseSampling.TrySample(motion, t, hands.Item1, hands.Item2, out var butt, out _, out _));

@@ -55,6 +55,14 @@ namespace ComboAxe.Tests
             return File.ReadAllText(Path.Combine(folder, "LogOutput.log"));
         }
 
+        /// <summary>A clip of the shipped bundle's rigid motion file, read as the plug-in reads it.</summary>
+        public static AxeMotionClip Motion(string file, string clip)
+        {
+            using var zip = System.IO.Compression.ZipFile.OpenRead(Path.Combine(Bin, "comboaxe.bundle"));
+            using var r = new StreamReader(zip.GetEntry("Assets/OutAxe/" + file).Open());
+            return Array.Find(Newtonsoft.Json.JsonConvert.DeserializeObject<AxeMotionDocument>(r.ReadToEnd()).clips, c => c.name == clip);
+        }
+
         /// <summary>A ZIP bundle built from the shipped one with its entries changed (null removes one).</summary>
         public static void WriteBundle(string folder, Func<string, string, string> change)
         {
@@ -102,6 +110,15 @@ namespace ComboAxe.Tests
         }
 
         protected static Animator AnimatorOf(Component c) => c.GetComponentInChildren<Animator>();
+
+        protected static Attack Current(Player p) => Refs.CurrentAttack(p);
+
+        /// <summary>Runs frames until done holds, and fails when it never does.</summary>
+        protected static void RunUntil(Func<bool> done, float seconds = 3f)
+        {
+            for (float t = 0f; t < seconds && !done(); t += 0.02f) Frames.Step();
+            Assert.True(done());
+        }
 
         protected static string ClipOf(Animator a)
         {

@@ -12,14 +12,7 @@ namespace ComboAxe.Tests
         private static bool throwNext;
         private static bool patched;
 
-        private static Attack Current(Player p) => Refs.CurrentAttack(p);
         private static Move MoveOf(Player p) => p.GetComponent<ComboState>().Current;
-
-        private static void RunUntil(Func<bool> done, float seconds = 3f)
-        {
-            for (float t = 0f; t < seconds && !done(); t += 0.02f) Frames.Step();
-            Assert.True(done());
-        }
 
         /// <summary>Presses, then waits until the move starts (a press during a move waits for its chain point).</summary>
         private static Attack Play(Player p, bool secondary, Move expected)
