@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using Example;
 using UnityEngine;
 using Xunit;
