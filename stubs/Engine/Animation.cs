@@ -21,7 +21,6 @@ namespace UnityEngine
         public float length;
         public bool isLooping;
         public AnimationEvent[] events = Array.Empty<AnimationEvent>();
-        public float frameRate = 60f;
     }
 
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
@@ -45,7 +44,6 @@ namespace UnityEngine
             public string Name;
             public int FullHash, ShortHash;
             public AnimationClip Clip;
-            public float Speed = 1f;
             public string ExitTo;
             public float ExitTime = 1f, ExitFade = 0.2f;
         }
@@ -53,7 +51,6 @@ namespace UnityEngine
         internal readonly List<State> States = new List<State>();
         internal readonly Dictionary<string, (string state, float fade)> Triggers = new Dictionary<string, (string, float)>();
         internal readonly List<AnimatorControllerParameter> Parameters = new List<AnimatorControllerParameter>();
-        internal int Layers = 1;
 
         /// <summary>Stand-in authoring: a base-layer state "Base Layer.name" playing clip; the first state added is
         /// the default one. exitTo names the state it fades to once its clip has run to exitTime.</summary>
@@ -75,8 +72,6 @@ namespace UnityEngine
         {
             if (Parameters.All(p => p.name != parameter)) Parameters.Add(new AnimatorControllerParameter { name = parameter, type = type });
         }
-
-        public void SetLayerCount(int layers) => Layers = Math.Max(1, layers);
 
         internal virtual RuntimeAnimatorController Source => this;
         internal virtual AnimationClip Resolve(AnimationClip clip) => clip;
@@ -101,8 +96,6 @@ namespace UnityEngine
             return clip != null && overrides.TryGetValue(clip, out var o) && o != null ? o : inner;
         }
 
-        public int overridesCount => animationClips.Length;
-
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list)
         {
             list.Clear();
@@ -118,17 +111,12 @@ namespace UnityEngine
 
     public struct AnimatorStateInfo
     {
-        internal int full, shortHash;
-        internal float normalized, len, spd;
-        internal bool looping;
+        internal int full;
+        internal float normalized, len;
 
         public int fullPathHash => full;
-        public int shortNameHash => shortHash;
         public float normalizedTime => normalized;
         public float length => len;
-        public float speed => spd;
-        public bool loop => looping;
-        public bool IsName(string n) => Animator.StringToHash(n) == full || Animator.StringToHash(n) == shortHash;
     }
 
     public struct AnimatorClipInfo
@@ -194,7 +182,8 @@ namespace UnityEngine
         private IEnumerable<AnimatorControllerParameter> Params => controller?.Source.Parameters ?? Enumerable.Empty<AnimatorControllerParameter>();
         private AnimatorControllerParameter Param(int hash) => Params.FirstOrDefault(p => p.nameHash == hash);
         public AnimatorControllerParameter[] parameters => Params.ToArray();
-        public int layerCount => controller != null ? controller.Source.Layers : 0;
+        /// <summary>The stand-in's controllers have the base layer only.</summary>
+        public int layerCount => controller != null ? 1 : 0;
 
         private float Value(int hash)
         {
@@ -205,18 +194,13 @@ namespace UnityEngine
         }
 
         public float GetFloat(int hash) => Value(hash);
-        public float GetFloat(string n) => Value(StringToHash(n));
         public int GetInteger(int hash) => (int)Value(hash);
-        public int GetInteger(string n) => (int)Value(StringToHash(n));
         /// <summary>For a trigger: whether it is set and not yet used by a transition.</summary>
         public bool GetBool(int hash) => Param(hash)?.type == AnimatorControllerParameterType.Trigger ? triggers.Contains(hash) : Value(hash) != 0f;
         public bool GetBool(string n) => GetBool(StringToHash(n));
         public void SetFloat(int hash, float v) { if (Param(hash) != null) values[hash] = v; }
-        public void SetFloat(string n, float v) => SetFloat(StringToHash(n), v);
         public void SetInteger(int hash, int v) { if (Param(hash) != null) values[hash] = v; }
-        public void SetInteger(string n, int v) => SetInteger(StringToHash(n), v);
         public void SetBool(int hash, bool v) { if (Param(hash) != null) values[hash] = v ? 1f : 0f; }
-        public void SetBool(string n, bool v) => SetBool(StringToHash(n), v);
 
         /// <summary>An unknown trigger name is ignored, as the engine does (with a warning).</summary>
         public void SetTrigger(string n)
@@ -239,13 +223,8 @@ namespace UnityEngine
         private AnimatorStateInfo Info(Playing p)
         {
             if (p == null) return default;
-            var clip = ClipOf(p);
             float len = LengthOf(p);
-            return new AnimatorStateInfo
-            {
-                full = p.State.FullHash, shortHash = p.State.ShortHash, normalized = p.Time / len, len = len, spd = p.State.Speed,
-                looping = clip != null && clip.isLooping
-            };
+            return new AnimatorStateInfo { full = p.State.FullHash, normalized = p.Time / len, len = len };
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => layer == 0 ? Info(current) : default;
@@ -294,16 +273,11 @@ namespace UnityEngine
             next = null;
         }
 
-        public void Play(string stateName, int layer = 0, float normalizedTime = 0f) => Play(StringToHash(stateName), layer, normalizedTime);
-
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer)
         {
             var s = layer == 0 ? Find(stateHashName) : null;
             if (s != null) FadeTo(s, fixedTransitionDuration);
         }
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = 0)
-            => CrossFadeInFixedTime(StringToHash("Base Layer." + stateName), fixedTransitionDuration, layer);
 
         private void FadeTo(RuntimeAnimatorController.State s, float duration)
         {
@@ -353,7 +327,7 @@ namespace UnityEngine
         {
             if (p == null || dt <= 0f) return;
             float from = p.Time;
-            p.Time += dt * p.State.Speed;
+            p.Time += dt;
             var clip = ClipOf(p);
             if (clip == null) return;
             float len = LengthOf(p);
@@ -430,6 +404,5 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => assets.TryGetValue(name, out var a) ? a as T : null;
 
-        public void Unload(bool unloadAllLoadedObjects) => destroyed = true;
     }
 }

@@ -41,8 +41,6 @@ namespace UnityEngine
             else obj.destroyed = true;
         }
 
-        public static void DestroyImmediate(Object obj) => Destroy(obj);
-
         /// <summary>A copy of a game object and its children: transforms, layers, names and every component
         /// (fields copied as they are). Awake runs on the copied behaviours.</summary>
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -73,11 +71,6 @@ namespace UnityEngine
             t.Attach(this);
             components.Add(t);
             All.Add(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (var c in components) AddComponent(c);
         }
 
         public Transform transform => (Transform)components[0];
@@ -239,8 +232,6 @@ namespace UnityEngine
             set => SetParent(value);
         }
 
-        public Transform root => parentT == null ? this : parentT.root;
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -295,8 +286,6 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public bool IsChildOf(Transform t)
         {
@@ -347,14 +336,6 @@ namespace UnityEngine
         public static float time;
         public static float deltaTime = 0.02f;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount;
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
     }
 
     /// <summary>Stand-in only: the engine's player loop. Step runs one frame: Start on new behaviours, then
@@ -413,7 +394,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.frameCount++;
             foreach (var b in Live()) if (!b.started) { b.started = true; Call(b, "Start"); }
             foreach (var b in Live()) Call(b, "FixedUpdate");
             foreach (var b in Live()) Call(b, "Update");

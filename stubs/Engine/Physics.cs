@@ -21,7 +21,6 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity;
-        public float mass = 1f;
     }
 
     public abstract class Collider : Component
@@ -129,7 +128,6 @@ namespace UnityEngine
         };
 
         public static int NameToLayer(string name) => string.IsNullOrEmpty(name) ? -1 : Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
 
         public static int GetMask(params string[] names)
         {

@@ -35,7 +35,6 @@ namespace UnityEngine.Playables
         public void SetTimeUpdateMode(DirectorUpdateMode mode) => data.Mode = mode;
         public void Play() => data.Playing = true;
         public void Stop() => data.Playing = false;
-        public bool IsPlaying() => IsValid() && data.Playing;
 
         public void Destroy()
         {
@@ -77,7 +76,6 @@ namespace UnityEngine.Animations
     public struct AnimationStream
     {
         internal Animator animator;
-        public bool isValid => animator != null;
     }
 
     public struct TransformStreamHandle
@@ -88,8 +86,6 @@ namespace UnityEngine.Animations
         public bool IsValid(AnimationStream stream) => bone != null && stream.animator == animator;
         public Quaternion GetRotation(AnimationStream stream) => bone.rotation;
         public void SetRotation(AnimationStream stream, Quaternion rotation) => bone.rotation = rotation;
-        public Quaternion GetLocalRotation(AnimationStream stream) => bone.localRotation;
-        public void SetLocalRotation(AnimationStream stream, Quaternion rotation) => bone.localRotation = rotation;
     }
 
     public static class AnimatorJobExtensions

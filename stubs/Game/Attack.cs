@@ -156,8 +156,6 @@ public class Attack
 
     public void Stop() => m_stopped = true;
 
-    public int GetLevel() => m_currentAttackCainLevel;
-
     /// <summary>The hit: every character in front within the range and angle that is a foe (or any character, for an
     /// attack that hits friends) takes the weapon's damage times the multipliers; a hit freezes the attacker.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -133,9 +133,6 @@ public class Character : MonoBehaviour
     public CapsuleCollider GetCollider() => m_collider;
     public virtual bool HaveStamina(float amount) => true;
     public virtual void UseStamina(float amount) { }
-
-    /// <summary>Stand-in only: the direction a creature walks, as its AI would set it.</summary>
-    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 }
 
 public class Humanoid : Character
@@ -192,13 +189,6 @@ public class Humanoid : Character
         if (m_leftItem != null && m_rightItem != null && m_rightItem.IsTwoHanded()) m_rightItem = null;
         SetupVisEquipment();
         return true;
-    }
-
-    public void UnequipItem(ItemDrop.ItemData item)
-    {
-        if (item == m_rightItem) m_rightItem = null;
-        if (item == m_leftItem) m_leftItem = null;
-        SetupVisEquipment();
     }
 
     private void SetupVisEquipment()
