@@ -103,6 +103,10 @@ namespace ComboAxe.Tests
             Assert.Equal("sword_secondary", Current(p).m_attackAnimation);
             Assert.Equal(1f, Current(p).m_damageMultiplier);
             Assert.Equal("Sword-Attack-R4", ClipOf(AnimatorOf(p)));
+            var other = Keep(Example.Scene.Player("Other", new Vector3(5f, 0f, 0f)));
+            other.EquipItem(Scene.Item("AxeBronze"));
+            Assert.True(other.StartAttack(null, true));
+            Assert.Equal("axe_secondary", Current(other).m_attackAnimation);
         }
 
         [Fact]
