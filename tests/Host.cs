@@ -42,7 +42,7 @@ namespace ComboAxe.Tests
             return dir;
         }
 
-        /// <summary>Starts the example on a plug-in folder in a child process and gives back its log.</summary>
+        /// <summary>Starts the example on a plug-in folder in a child process and gives back its log (the folder goes).</summary>
         public static string RunExample(string folder, string config = null)
         {
             config ??= Path.Combine(folder, "config");
@@ -52,7 +52,9 @@ namespace ComboAxe.Tests
             string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
             p.WaitForExit();
             Assert.True(p.ExitCode == 0, output);
-            return File.ReadAllText(Path.Combine(folder, "LogOutput.log"));
+            string log = File.ReadAllText(Path.Combine(folder, "LogOutput.log"));
+            Directory.Delete(folder, true);
+            return log;
         }
 
         /// <summary>A clip of the shipped bundle's rigid motion file, read as the plug-in reads it.</summary>
