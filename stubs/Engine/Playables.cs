@@ -118,7 +118,6 @@ namespace UnityEngine.Animations
     {
         internal Animator Target;
         internal AnimationScriptPlayable Source;
-        internal Experimental.Animations.AnimationStreamSource StreamSource;
 
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target)
         {
@@ -139,7 +138,8 @@ namespace UnityEngine.Experimental.Animations
 
     public static class AnimationPlayableOutputExtensions
     {
-        public static void SetAnimationStreamSource(this AnimationPlayableOutput output, AnimationStreamSource streamSource)
-            => output.StreamSource = streamSource;
+        /// <summary>Without curves the animator's output and the default values are the same pose, the one each bound
+        /// bone had when it was bound, so either source starts the job there.</summary>
+        public static void SetAnimationStreamSource(this AnimationPlayableOutput output, AnimationStreamSource streamSource) { }
     }
 }
