@@ -272,10 +272,11 @@ internal static class Specials
         }
         TreeChop.MoveStarted(__instance);
 
-        // A fixed 40 degree vertical limit and a reset last-chain multiplier are applied to every
-        // recognized move, regardless of family.
+        // A fixed 40 degree vertical limit is applied to every recognized move. Raider and
+        // battleaxe moves reset the last-chain multiplier; a dual move keeps the game's own, which
+        // DualMoves.Written divides out.
         a.m_damageMultiplier = Families.Damage(family.Value, move);
-        a.m_lastChainDamageMultiplier = 1f;
+        if (family.Value != Family.Dual) { a.m_lastChainDamageMultiplier = 1f; }
         a.m_maxYAngle = 40f;
 
         if (family.Value != Family.Dual) { return; }

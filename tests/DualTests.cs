@@ -44,6 +44,24 @@ namespace ComboAxe.Tests
         }
 
         [Fact]
+        public void EachMoveOfAPrimaryChainLandsItsTotalOnACreature()
+        {
+            var p = LocalPlayer("AxeBerzerkr");
+            var boar = Keep(Scene.Creature("Boar", new Vector3(0f, 0f, 1.2f)));
+            boar.m_health = 1000f;
+            var landed = new float[3];
+            boar.m_onDamaged = (lost, attacker) => landed[(int)MoveOf(p) - 1] += lost;
+            Scene.Press(p, false);
+            foreach (Move m in new[] { Move.L1, Move.L2 })
+            {
+                RunUntil(() => ClipTime(p, m) >= DualMoves.AcceptTime(m));
+                Scene.Press(p, false);
+            }
+            RunUntil(() => !p.InAttack());
+            Assert.Equal(new[] { 22f, 23f, 27f }, landed, (a, b) => Math.Abs(a - b) < 0.01f);
+        }
+
+        [Fact]
         public void EachHitEventGetsItsWrittenMultiplierAndTheCone()
         {
             var p = LocalPlayer("AxeBerzerkr");
