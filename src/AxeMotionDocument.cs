@@ -39,11 +39,12 @@ namespace ComboAxe
 
         public AxeMotionClip AsClip(AxeMotionClip owner)
         {
-            // This overwrites the anchor of the track's own frames, and the returned clip shares
-            // that array rather than a copy. owner must not be null.
+            // A key reads 0 when it names the right bone or none, so only such keys take the
+            // track's anchor, its default; any other key keeps the bone it was authored on. The
+            // returned clip shares the frames array. owner must not be null.
             if (frames != null)
                 foreach (var f in frames)
-                    if (f != null) f.anchor = anchor;
+                    if (f != null && f.anchor == 0) f.anchor = anchor;
             return new AxeMotionClip
             {
                 name = owner.name + "/" + name,

@@ -174,6 +174,9 @@ namespace ComboAxe.Tests
             Assert.True(AxePoseSampling.TrySample(clip, 0.51f, right, left, out var p, out _, out var state));
             Assert.True((p - new Vector3(15.3f, 3f, 0f)).magnitude < 1e-4f);
             Assert.Same(frames[15], state);
+            // A right-hand track keeps the keys authored on the left bone.
+            Assert.True(AxePoseSampling.TrySample(new AxeMotionTrack { anchor = 0, frames = frames }.AsClip(clip), 0.51f, right, left, out p, out _, out _));
+            Assert.True((p - new Vector3(15.3f, 3f, 0f)).magnitude < 1e-4f);
             Assert.False(AxePoseSampling.TrySample(clip, 0f, right, null, out _, out _, out _));
             Object.Destroy(right.gameObject);
             Object.Destroy(left.gameObject);
