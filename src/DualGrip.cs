@@ -193,12 +193,12 @@ internal class DualGrip : MonoBehaviour
     private void LateUpdate()
     {
         // The animator and hand bones are looked up once and kept. A non-human rig has no hand
-        // bones to follow.
+        // bones to follow, so it is not kept and is looked up again next frame.
         if (anim == null)
         {
             ZSyncAnimation link = GetComponent<ZSyncAnimation>();
             anim = link != null && Refs.AnimatorOf != null ? Refs.AnimatorOf(link) : null;
-            if (anim == null || !anim.isHuman) { Teardown(); return; }
+            if (anim == null || !anim.isHuman) { anim = null; Teardown(); return; }
             right = anim.GetBoneTransform(HumanBodyBones.RightHand);
             left = anim.GetBoneTransform(HumanBodyBones.LeftHand);
         }

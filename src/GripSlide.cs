@@ -82,7 +82,7 @@ internal class GripSlide : MonoBehaviour
       anim = z != null && Refs.AnimatorOf is not null ? Refs.AnimatorOf(z) : null;
       if(anim == null || !anim.isHuman)
       {
-        Restore(); return;
+        anim = null; Restore(); return;
       }
       right = anim.GetBoneTransform(HumanBodyBones.RightHand);
       left = anim.GetBoneTransform(HumanBodyBones.LeftHand);

@@ -71,7 +71,7 @@ internal class RaiderGrip : MonoBehaviour
         {
             ZSyncAnimation sync = GetComponent<ZSyncAnimation>();
             anim = sync != null && Refs.AnimatorOf != null ? Refs.AnimatorOf(sync) : null;
-            if (anim == null || !anim.isHuman) { Restore(); return; }
+            if (anim == null || !anim.isHuman) { anim = null; Restore(); return; }
             right = anim.GetBoneTransform(HumanBodyBones.RightHand);
         }
 
