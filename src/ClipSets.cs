@@ -206,14 +206,14 @@ namespace ComboAxe
                 if (clip != null) pairs[Families.HostClip(key.Value.Family, m)] = clip;
             }
             // The dual idle has no bundle name; it is referenced directly.
-            if (key.Value.Family == Family.Dual && DualIdle != null) pairs["DualAxes Idle"] = DualIdle;
+            if (key.Value.Family == Family.Dual && DualIdle != null) pairs[DualMoves.IdleHostClip] = DualIdle;
             return pairs;
         }
 
         // Host clips that only the dual family overrides.
         private static bool IsDualOnly(string clipName)
         {
-            return clipName == "DualAxes Idle" || Families.IsDualOnlyHostClip(clipName);
+            return clipName == DualMoves.IdleHostClip || Families.IsDualOnlyHostClip(clipName);
         }
         private static bool IsOurClip(AnimationClip c)
         {

@@ -38,7 +38,7 @@ namespace ComboAxe
         {
             // Cleared first so that any failed load below leaves the vanilla idle in place.
             ClipSets.DualIdle = null;
-            var clip = ClipSets.PoseClip("DualIdle");
+            var clip = ClipSets.PoseClip(DualMoves.IdleClip);
             if (clip == null)
             {
                 Plugin.Log.LogWarning("No DualIdle in the bundle: dual axes keep the vanilla " +

@@ -427,7 +427,7 @@ namespace ComboAxe
             // tail despite float error.
             return exitFrames > 0 && DualMoves.HasExitTail(m) &&
                    DualMoves.Ended(m, clipTime) &&
-                   clipTime < DualMoves.ClipLength(m, exitFrames) + 0.0001f;
+                   clipTime < DualMoves.ClipLength(m, exitFrames) + DualMoves.TimeEpsilon;
         }
 
         /// <summary>Whether a movement stick is held (enough to cut the exit tail).</summary>
@@ -482,7 +482,7 @@ namespace ComboAxe
             // The same 0.0001 s slack lets a clock landing just short of the accept time still
             // count.
             return DualMoves.HasExitTail(m) &&
-                   clipTime >= DualMoves.AcceptTime(m) - 0.0001f;
+                   clipTime >= DualMoves.AcceptTime(m) - DualMoves.TimeEpsilon;
         }
 
         /// <summary>Which frame of the animator clock a clip's time is read from.</summary>

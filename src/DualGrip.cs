@@ -49,8 +49,8 @@ internal class DualGrip : MonoBehaviour
         document = null;
         exitFrames = null;
         // Preset so that a missing asset returns this message.
-        error = "Missing rigid dual-axe motion in the animation bundle (Assets/OutAxe/RigidDualMotion.json).";
-        TextAsset json = ClipSets.ReadTextAsset("Assets/OutAxe/RigidDualMotion.json");
+        error = $"Missing rigid dual-axe motion in the animation bundle ({DualRules.MotionPath}).";
+        TextAsset json = ClipSets.ReadTextAsset(DualRules.MotionPath);
         if (json == null) return false;
 
         try
@@ -66,7 +66,7 @@ internal class DualGrip : MonoBehaviour
         int nineMoves = Families.Moves.Length;
         // One clip per move plus at most one extra clip, which LoadMotion accepts only as
         // DualIdle.
-        if (document == null || document.schema != 2 ||
+        if (document == null || document.schema != DualRules.MotionSchema ||
             document.clips == null || document.clips.Length < nineMoves || document.clips.Length > nineMoves + 1 ||
             !DualRules.SampleRateOk(document.sampleRate))
         {
@@ -89,7 +89,7 @@ internal class DualGrip : MonoBehaviour
 
             if (!DualRules.ExitFramesOk(move, clip.exitFrames60, out string why))
             {
-                error = $"Rigid dual-axe motion, exitFrames60: {why}.";
+                error = $"Rigid dual-axe motion, {DualRules.ExitField}: {why}.";
                 return false;
             }
 
@@ -119,13 +119,13 @@ internal class DualGrip : MonoBehaviour
             read.Add(clipName, pose);
         }
 
-        AxeMotionClip idle = Array.Find(document.clips, candidate => candidate != null && candidate.name == "DualIdle");
+        AxeMotionClip idle = Array.Find(document.clips, candidate => candidate != null && candidate.name == DualMoves.IdleClip);
         if (idle != null)
         {
             // An idle clip must have no exit frame. A bad one only warns, and the axes rest on
             // FallbackClip at time 0 instead.
             Tracks pose = idle.exitFrames60 == 0 ? ReadTracks(document, idle, DualMoves.IdleLength) : null;
-            if (pose != null) read.Add("DualIdle", pose);
+            if (pose != null) read.Add(DualMoves.IdleClip, pose);
             else Plugin.Log.LogWarning("Rigid dual-axe motion for DualIdle is invalid; out of the moves the axes use DualL1's first frame.");
         }
         else if (document.clips.Length > nineMoves)
@@ -138,7 +138,7 @@ internal class DualGrip : MonoBehaviour
 
         poses.Clear();
         foreach (KeyValuePair<string, Tracks> value in read) poses.Add(value.Key, value.Value);
-        string idleSource = poses.ContainsKey("DualIdle") ? ", idle sockets from DualIdle." : ", idle sockets from DualL1 frame 0.";
+        string idleSource = poses.ContainsKey(DualMoves.IdleClip) ? ", idle sockets from DualIdle." : ", idle sockets from DualL1 frame 0.";
         Plugin.Log.LogInfo($"Loaded rigid dual-axe motion for {poses.Count} clips (2 tracks each) at {document.sampleRate:0} Hz{idleSource}");
         error = null;
         return true;
@@ -157,7 +157,7 @@ internal class DualGrip : MonoBehaviour
             // Any name other than "R" fills L. Two tracks for one side leave the other null, and
             // the check below rejects them.
             if (track == null || DualRules.AnchorOf(track.name) != track.anchor || !ValidTrack(json, track)) return null;
-            if (track.name == "R") socket.R = track.AsClip(json);
+            if (track.name == DualRules.RightTrack) socket.R = track.AsClip(json);
             else socket.L = track.AsClip(json);
         }
 
@@ -234,7 +234,7 @@ internal class DualGrip : MonoBehaviour
 
         // Idle tops the total up to 1. At 0.7 from moves it adds 0.3; at 1 or more it adds
         // nothing.
-        if (poses.TryGetValue("DualIdle", out Tracks idle) || poses.TryGetValue(FallbackClip, out idle))
+        if (poses.TryGetValue(DualMoves.IdleClip, out Tracks idle) || poses.TryGetValue(FallbackClip, out idle))
         {
             if (axeR.Weight < 1f) Add(axeR, idle.R, 0f, 1f - axeR.Weight);
             if (axeL.Weight < 1f) Add(axeL, idle.L, 0f, 1f - axeL.Weight);

@@ -125,7 +125,7 @@ namespace ComboAxe
             }
             Attack now = Refs.CurrentAttack.Invoke(p);
             // After a cut, a jump on the same attack within 0.1 s is forced as well.
-            if (now != null && now == cutFor && Time.time - cutAt <= 0.1f)
+            if (now != null && now == cutFor && Time.time - cutAt <= DualExit.CutSettleSeconds)
                 force = true;
         }
 
@@ -140,14 +140,14 @@ namespace ComboAxe
                 return;
             if (!HasMovementState(anim)) return;
             // Crossfades to Movement over 0.2 s of fixed time on layer 0.
-            anim.CrossFadeInFixedTime(MovementState, 0.2f, 0);
+            anim.CrossFadeInFixedTime(MovementState, DualExit.CutFadeSeconds, 0);
             attack.Stop();
             // Recorded for the 0.1 s jump window in JumpPrefix.
             cutFor = attack;
             cutAt = Time.time;
             // Remotes cut their own copy of the tail on this trigger.
             ZSyncAnimation z = p.GetComponent<ZSyncAnimation>();
-            if (z != null) z.SetTrigger("comboaxe_dual_tailcut");
+            if (z != null) z.SetTrigger(DualExit.CutTrigger);
             Plugin.Log.LogDebug(string.Format("[Dual] {0} exit tail cut at t={1:0.000} of {2:0.000} s ({3})",
                 m, time, DualMoves.ClipLength(m, ExitFrames(m)), why));
         }
@@ -176,10 +176,10 @@ namespace ComboAxe
             if (m == Move.None || !DualExit.RemoteCutAllowed(m, DualCombo.Seconds(anim.GetCurrentAnimatorStateInfo(0))))
                 return;
             if (!HasMovementState(anim)) return;
-            anim.CrossFadeInFixedTime(MovementState, 0.2f, 0);
+            anim.CrossFadeInFixedTime(MovementState, DualExit.CutFadeSeconds, 0);
         }
 
-        private static readonly int MovementState = Animator.StringToHash("Base Layer.Movement");
+        private static readonly int MovementState = Animator.StringToHash(DualExit.MovementState);
 
         internal static bool FreshOverOwnTail(Animator anim, Move move)
         {

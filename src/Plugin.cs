@@ -6,8 +6,8 @@ using HarmonyLib;
 using UnityEngine;
 namespace ComboAxe;
 [BepInPlugin(Guid, PluginName, Version)]
-[BepInDependency("ixtavio.combospear", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("ixtavio.combobrawler", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ComboSpearGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(ComboBrawlerGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public class Plugin : BaseUnityPlugin
 {
   public const string Guid = "ixtavio.comboaxe";
@@ -32,7 +32,7 @@ public class Plugin : BaseUnityPlugin
     if(!ClipSets.AllBaseClipsPresent([Family.Raider, Family.Exec], out var missing)) { Log.LogError($"{PluginName} {Version}: the bundle is missing or incomplete ({missing}) - nothing is patched, axes stay vanilla."); return; }
     // Motion must load before any patch; on failure nothing is patched.
     if(!GripSlide.LoadMotion(out var motionError)) { Log.LogError($"{PluginName} {Version}: {motionError}"); return; }
-    Log.LogInfo("Combo Axe 1.0.3: dual axes stay vanilla (the Berserker set is work in progress).");
+    Log.LogInfo($"{PluginName} {Version}: dual axes stay vanilla (the Berserker set is work in progress).");
     harmony = new(Guid);
     // Refs is set up before the patched methods, which read its accessors, can run.
     Refs.Init();

@@ -277,7 +277,7 @@ internal static class Specials
         // DualMoves.Written divides out.
         a.m_damageMultiplier = Families.Damage(family.Value, move);
         if (family.Value != Family.Dual) { a.m_lastChainDamageMultiplier = 1f; }
-        a.m_maxYAngle = 40f;
+        a.m_maxYAngle = AimMath.MaxPitch;
 
         if (family.Value != Family.Dual) { return; }
         DualCombo.Started(__instance, a, move);

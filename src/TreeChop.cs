@@ -302,7 +302,7 @@ namespace ComboAxe
             // The pitch gained by allowing 40° over the weapon's own clamp. With the look 30° down
             // and maxYAngle 0, it is 30°; with maxYAngle 40, it is 0.
             var flatReach = Vector3.Angle(AttackDir(chopForward, look, primary.m_maxYAngle),
-                                          AttackDir(chopForward, look, 40f));
+                                          AttackDir(chopForward, look, TreeChopRule.PitchedMaxYAngle));
             var path = TreeChopRule.Evaluate(ref sweeps, sweeps.TravelMetres > 0f, flatReach,
                 Quaternion.Angle(chopFacing, comboFacing), out var reason);
             LastDecision = TreeChopRule.Label(family, reason);
@@ -344,7 +344,7 @@ namespace ComboAxe
             public bool Pitched(out TreeChopRule.Tally tally)
             {
                 tally = default;
-                return Sweep(P, Weapon, Primary, ChopFacing, 40f, Shift, ref tally);
+                return Sweep(P, Weapon, Primary, ChopFacing, TreeChopRule.PitchedMaxYAngle, Shift, ref tally);
             }
 
             public bool CreatureAtPress()
@@ -358,7 +358,7 @@ namespace ComboAxe
             public bool CreatureInComboSwing()
             {
                 var tally = new TreeChopRule.Tally();
-                return Sweep(P, Weapon, Primary, ComboFacing, 40f, Vector3.zero, ref tally)
+                return Sweep(P, Weapon, Primary, ComboFacing, AimMath.MaxPitch, Vector3.zero, ref tally)
                        && tally.Creature;
             }
 
@@ -496,7 +496,7 @@ namespace ComboAxe
             aim.Normalize();
             // Degrees to radians. With maxYAngle 0 the result is forward itself; the magnitude
             // step of 10 leaves the length unchanged.
-            return Vector3.RotateTowards(forward, aim, 0.017453292f * maxYAngle, 10f);
+            return Vector3.RotateTowards(forward, aim, Mathf.Deg2Rad * maxYAngle, 10f);
         }
 
         // The chain level the press would start for the attack of this name.
