@@ -95,10 +95,9 @@ namespace ComboAxe
                 // The count is saved only when the vanilla name is seen, so an item reached
                 // through its renamed name cannot overwrite the original with 3.
                 if (atk == Families.DualAttack) vanillaChainLevels[s] = s.m_attack.m_attackChainLevels;
-                int contract = Families.ChainLevels;
-                if (s.m_attack.m_attackChainLevels != contract)
-                    Plugin.Log.LogDebug($"{s.m_name}: m_attackChainLevels {s.m_attack.m_attackChainLevels} -> {contract} (Dual).");
-                s.m_attack.m_attackChainLevels = contract;
+                if (s.m_attack.m_attackChainLevels != Families.ChainLevels)
+                    Plugin.Log.LogDebug($"{s.m_name}: m_attackChainLevels {s.m_attack.m_attackChainLevels} -> {Families.ChainLevels} (Dual).");
+                s.m_attack.m_attackChainLevels = Families.ChainLevels;
             }
             else if (s.m_attack.m_attackChainLevels != Families.ChainLevels)
             {

@@ -205,12 +205,12 @@ internal static class Specials
         Attack shared = item.m_shared?.m_secondaryAttack;
         if (shared == null) { return true; }
 
-        int cur = state != null ? (int)state.Current : 0;
+        Move cur = state != null ? state.Current : Move.None;
         // Example: a move that ended at 10.0 s still chains from a press at 10.2 s (0.2 is within
-        // 0.25), but not from one at 10.3 s. With no ComboState, the current move is the cast of 0
+        // 0.25), but not from one at 10.3 s. With no ComboState, the current move is None
         // and nothing chains.
         bool chaining = state != null && (state.Running || Time.time - state.EndedAt <= ChainWindow);
-        Move next = ComboGraph.Next((Move)cur, Press.Special, chaining);
+        Move next = ComboGraph.Next(cur, Press.Special, chaining);
 
         // The original animation is saved before any change, so the finalizer can undo the rename
         // even if StartAttack throws.

@@ -420,7 +420,7 @@ namespace ComboAxe
                 var direction = distance > 0.001f ? to / distance : chopForward;
                 var ai = other.GetBaseAI();
                 if (TreeChopRule.Approaches(other.IsDead(), distance, other.GetRadius(),
-                        Vector3.Dot(velocity, direction), Vector3.Dot(other.GetVelocity(), direction), ai != null ? ai.IsAlerted() : false, Vector3.Dot(to, chopForward), Vector3.Dot(to, comboForward), a.m_attackRange, travel, delay)
+                        Vector3.Dot(velocity, direction), Vector3.Dot(other.GetVelocity(), direction), ai != null && ai.IsAlerted(), Vector3.Dot(to, chopForward), Vector3.Dot(to, comboForward), a.m_attackRange, travel, delay)
                     && !PassesThrough(p, weapon, a, other))
                 {
                     return true;
