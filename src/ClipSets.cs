@@ -96,9 +96,9 @@ namespace ComboAxe
             if (clip == null)
             {
                 // Free and torch variants are optional, so their absence only rates a debug line.
-                var owned = name.EndsWith("_Free", StringComparison.Ordinal)
+                var optional = name.EndsWith("_Free", StringComparison.Ordinal)
                     || name.EndsWith("_Torch", StringComparison.Ordinal);
-                Plugin.Log.Log(owned ? LogLevel.Debug : LogLevel.Warning,
+                Plugin.Log.Log(optional ? LogLevel.Debug : LogLevel.Warning,
                     "Custom clip '" + name + "' not found in the bundle.");
             }
             else if (!Array.Exists(clip.events, e => e.functionName == "OnAttackTrigger"))

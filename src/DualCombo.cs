@@ -159,8 +159,8 @@ namespace ComboAxe
             // Only the local player's input is rewritten.
             if (__instance != Player.m_localPlayer || !InputRefsBound) return;
 
-            var k = FamilyItems.FamilyOf(__instance.GetCurrentWeapon());
-            if (k != Family.Dual)
+            var family = FamilyItems.FamilyOf(__instance.GetCurrentWeapon());
+            if (family != Family.Dual)
             {
                 // Leaving dual axes drops any pending press.
                 pending = null;
@@ -324,28 +324,28 @@ namespace ComboAxe
                 return false;
 
             var axe = weapon != null ? weapon.m_shared?.m_attack : null;
-            var m = secondary ? (weapon != null ? weapon.m_shared?.m_secondaryAttack : null) : axe;
+            var attack = secondary ? (weapon != null ? weapon.m_shared?.m_secondaryAttack : null) : axe;
             // Without both attack definitions, the game's own start proceeds with no state and no
             // chosen move.
-            if (axe == null || m == null) return true;
+            if (axe == null || attack == null) return true;
 
             // The original stamina, and for a secondary also the animation name and hit data, are
             // kept here before being overwritten on the shared attack.
-            state = new Specials.SpecialState { Shared = m, Stamina = m.m_attackStamina };
+            state = new Specials.SpecialState { Shared = attack, Stamina = attack.m_attackStamina };
             float axeStamina = axe.m_attackStamina;
 
             if (secondary)
             {
                 state.Renamed = true;
-                state.Animation = m.m_attackAnimation;
-                state.Saved = Specials.HitData.Of(m);
+                state.Animation = attack.m_attackAnimation;
+                state.Saved = Specials.HitData.Of(attack);
                 // A secondary move hits with the primary axe's hit data and plays the move's own
                 // trigger.
-                Specials.HitData.Of(axe).ApplyTo(m);
-                m.m_attackAnimation = Families.SpecialTrigger(Family.Dual, move);
+                Specials.HitData.Of(axe).ApplyTo(attack);
+                attack.m_attackAnimation = Families.SpecialTrigger(Family.Dual, move);
             }
             // Stamina for either button is derived from the primary axe's stamina.
-            m.m_attackStamina = DualMoves.Stamina(move, axeStamina);
+            attack.m_attackStamina = DualMoves.Stamina(move, axeStamina);
             wantStart = move;
             return true;
         }

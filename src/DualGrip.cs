@@ -36,8 +36,8 @@ internal class DualGrip : MonoBehaviour
     private Transform right;
     private Transform left;
     private GameObject built;
-    private Artifact axeR;
-    private Artifact axeL;
+    private ProxyAxe axeR;
+    private ProxyAxe axeL;
     private bool usable;
 
     /// <summary>
@@ -308,7 +308,7 @@ internal class DualGrip : MonoBehaviour
         return -1;
     }
 
-    private static Artifact MakeAxe(Transform parent, MeshFilter source, Transform hand, string side, float shift)
+    private static ProxyAxe MakeAxe(Transform parent, MeshFilter source, Transform hand, string side, float shift)
     {
         // The layer is copied so the proxy renders and culls like the item.
         GameObject made = new GameObject("ComboAxe_DualProxy_" + side) { layer = parent.gameObject.layer };
@@ -321,7 +321,7 @@ internal class DualGrip : MonoBehaviour
         // The inverse of the parent's world scale keeps the proxy near unit world scale. A parent
         // at scale 2 gives 0.5.
         made.transform.localScale = new Vector3(1f / scale.x, 1f / scale.y, 1f / scale.z);
-        return new Artifact
+        return new ProxyAxe
         {
             Proxy = made.transform,
             Hand = hand,
@@ -334,20 +334,20 @@ internal class DualGrip : MonoBehaviour
     {
         // The bounds size picks the butt axis index, the edge axis index and a signed thickness.
         DualRules.Convention(bounds.size.x, bounds.size.y, bounds.size.z, out int butt, out int edge, out float thickness);
-        Vector3 butted = Vector3.zero;
-        Vector3 cutted = Vector3.zero;
-        butted[butt] = 1f;
-        cutted[edge] = thickness;
+        Vector3 buttAxis = Vector3.zero;
+        Vector3 edgeAxis = Vector3.zero;
+        buttAxis[butt] = 1f;
+        edgeAxis[edge] = thickness;
         // Forward runs across the blade and up along the edge; Place maps this frame onto each
         // sampled rotation.
-        Quaternion rotation = Quaternion.LookRotation(Vector3.Cross(butted, cutted).normalized, cutted);
+        Quaternion rotation = Quaternion.LookRotation(Vector3.Cross(buttAxis, edgeAxis).normalized, edgeAxis);
         // The butt lies on the butt axis at the low end of the bounds. Butt axis 1 with min.y -0.1
         // gives (0, -0.1, 0).
         return new WeaponShaftFrame
         {
-            butt = butted * bounds.min[butt],
-            axis = butted,
-            edge = cutted,
+            butt = buttAxis * bounds.min[butt],
+            axis = buttAxis,
+            edge = edgeAxis,
             rotation = rotation,
             length = bounds.size[butt],
             method = "dual proxy convention",
@@ -371,7 +371,7 @@ internal class DualGrip : MonoBehaviour
     /// Keeps a running weighted average, where each sample weighs w against the weight gathered so
     /// far.
     /// </summary>
-    private void Add(Artifact axe, AxeMotionClip clip, float time, float w)
+    private void Add(ProxyAxe axe, AxeMotionClip clip, float time, float w)
     {
         // A failed sample adds no weight, so idle fills the gap.
         if (!AxePoseSampling.TrySample(clip, time, right, left, out Vector3 butt, out Quaternion rotation, out _)) return;
@@ -384,7 +384,7 @@ internal class DualGrip : MonoBehaviour
         axe.Weight += w;
     }
 
-    private static void Place(Artifact axe)
+    private static void Place(ProxyAxe axe)
     {
         // With no weight, the proxy keeps last frame's pose.
         if (axe.Weight <= 0f) return;
@@ -425,7 +425,7 @@ internal class DualGrip : MonoBehaviour
     /// <summary>
     /// Butt, Rotation and Weight are per-frame accumulators that LateUpdate rebuilds.
     /// </summary>
-    private sealed class Artifact
+    private sealed class ProxyAxe
     {
         public Transform Proxy, Hand;
         public WeaponShaftFrame Model;

@@ -81,8 +81,8 @@ internal class RaiderGrip : MonoBehaviour
             Restore(); return;
         }
 
-        GameObject prefab = Refs.RightItemInstance(vis);
-        Transform current = prefab ? prefab.transform : null;
+        GameObject instance = Refs.RightItemInstance(vis);
+        Transform current = instance ? instance.transform : null;
         Transform currentParent = current ? current.parent : null;
         // A new item restores the old one first, while item still points at it. A re-parent of the
         // same item only drops applied, because its old local pose belonged to the old parent.
