@@ -101,7 +101,7 @@ namespace ComboAxe
                 Plugin.Log.Log(optional ? LogLevel.Debug : LogLevel.Warning,
                     "Custom clip '" + name + "' not found in the bundle.");
             }
-            else if (!Array.Exists(clip.events, e => e.functionName == "OnAttackTrigger"))
+            else if (!Array.Exists(clip.events, e => e.functionName == DualRules.EvHit))
             {
                 // A clip without this never hits, so it is rejected and the vanilla clip stays.
                 Plugin.Log.LogWarning("Custom clip '" + name +
