@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ComboAxe.Tests
 {
-    /// <summary>The pure rules the jobs rest on, each branch as its comments say.</summary>
+    /// <summary>The pure rules the features rest on, each branch as its comments say.</summary>
     public class RuleTests
     {
         private static KeyValuePair<string, float> Ev(string name, int frame) => new KeyValuePair<string, float>(name, frame / 60f);
