@@ -25,8 +25,8 @@ internal class RaiderGrip : MonoBehaviour
     private const float MinAxisMatch = 0.7f;
 
     /// <summary>
-    /// These are resolved only while anim is null. On a non-human rig, anim stays set but right
-    /// stays null, so every later frame stops at the vis check and restores.
+    /// These are resolved only while anim is null. A non-human rig is not kept, so anim stays null
+    /// and the next frame looks it up again and restores.
     /// </summary>
     private Animator anim;
     private VisEquipment vis;
